@@ -90,17 +90,6 @@ namespace LanroRen
 		}
 
 		/// <summary>
-		/// Bit flags combined with |= in SyncFlagCache. A state owning a selected setting carries
-		/// Selected | ChildSelected, which is 3.
-		/// </summary>
-		enum FlagEnum
-		{
-			None = 0,
-			Selected = 1, 
-			ChildSelected = 2,
-		};
-
-		/// <summary>
 		/// Returns the position in CurrentBehaviorGraph.States that indexes m_stateFlags. Callers
 		/// treat -1 as not found.
 		/// </summary>
@@ -559,13 +548,6 @@ namespace LanroRen
 				m_onlyGraphSelected = false;
 			}
 		}
-
-		enum hkTransitionDisplayEnum
-		{
-			TransitionName,
-			TraceToExpand,
-			EventName
-		};
 
 		/// <summary>
 		/// Membership is tested by the node's RefEntryPoint, the same key SelectStates adds.

@@ -120,12 +120,6 @@ namespace LanroRen
 			CreateT = 7,
 			Lasso = 8
 		}
-		enum hkTransitionDisplayEnum
-		{
-			None = 0,
-			TransitionName = 1,
-			EventName = 2
-		}
 		/// <summary>
 		/// Each selected state's child is reparented to the blend. The state and any selected
 		/// transitions are then removed from the graph and deleted. Unselected transitions are not
