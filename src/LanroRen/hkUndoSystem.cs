@@ -50,7 +50,7 @@ namespace LanroRen
 				s_current = new Group { Name = name };
 		}
 
-		public static void EndGroup()
+		public static void EndGroup(string name = null)
 		{
 			if (s_depth == 0 || --s_depth > 0)
 				return;
