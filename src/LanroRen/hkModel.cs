@@ -86,6 +86,12 @@ namespace LanroRen
 
 		public string Name { get { return Get("Name", ""); } set { Set("Name", value, ""); } }
 
+		internal void CopyDataFrom(hkRefFileItemBase other)
+		{
+			foreach (KeyValuePair<string, object> pair in other.m_data)
+				Set(pair.Key, pair.Value, (object)null);
+		}
+
 		public override string ToString()
 		{
 			return Name;
