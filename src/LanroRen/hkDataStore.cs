@@ -363,6 +363,8 @@ namespace LanroRen
 			return Enum.Parse(enumType, (string)this[key]);
 		}
 
+		public IEnumerable<string> Keys { get { return m_attribs.Keys; } }
+
 		public void SetAttributes(string key, params hkConfigAttrib[] attribs)
 		{
 			m_attribs[key] = new List<hkConfigAttrib>(attribs);
