@@ -1,12 +1,72 @@
+using System.Collections.Generic;
+using System.Drawing;
 using System.Windows.Forms;
 using LanroRen;
 using Xunit;
 
 namespace LanroRen.Tests
 {
+	// One test for each job the editor offers, run through the started program.
 	public class JobTests
 	{
 		public JobTests() { TestApp.Start(); }
+
+		[Fact]
+		public void DrawsStatesOverTheBackground()
+		{
+			TestApp.AddState(20, 20);
+			using (Bitmap bmp = new Bitmap(TestApp.Editor.Width, TestApp.Editor.Height))
+			{
+				using (Graphics g = Graphics.FromImage(bmp))
+					TestApp.Call("OnPaint", new PaintEventArgs(g, new Rectangle(0, 0, bmp.Width, bmp.Height)));
+				Assert.NotEqual(bmp.GetPixel(bmp.Width - 5, bmp.Height - 5), bmp.GetPixel(40, 35));
+			}
+		}
+
+		[Fact]
+		public void LassoSelectsTheStatesItEncloses()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 80);
+			TestApp.AddState(300, 300);
+			TestApp.Drag(MouseButtons.Left, 5, 5, 200, 150);
+			List<hkBaseNode> selected = hkDataStore.Selections.DerefAllToList();
+			Assert.Equal(2, selected.Count);
+			Assert.Contains(a, selected);
+			Assert.Contains(b, selected);
+		}
+
+		[Fact]
+		public void DraggingAStateMovesIt()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			TestApp.Drag(MouseButtons.Left, 40, 35, 90, 75);
+			Assert.Equal(70, a.X, 1);
+			Assert.Equal(60, a.Y, 1);
+		}
+
+		[Fact]
+		public void ControlRightClickAddsAState()
+		{
+			TestApp.Hold(Keys.Control);
+			TestApp.Click(MouseButtons.Right, 50, 60);
+			TestApp.Hold(Keys.None);
+			Assert.Equal(1, TestApp.Root.States.RefCount);
+			Assert.Same(TestApp.Root.States.Deref(0), hkDataStore.Selections.Deref(0));
+		}
+
+		[Fact]
+		public void DragOutOfAStateOntoAnotherMakesATransitionWithAnEvent()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 150);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			Assert.Equal(1, TestApp.Root.Transitions.RefCount);
+			hkTransition t = TestApp.Root.Transitions.Deref(0);
+			Assert.Same(a, t.StateFrom.Deref(0));
+			Assert.Same(b, t.StateTo.Deref(0));
+			Assert.NotNull(t.Event.Deref(0));
+		}
 
 		[Fact]
 		public void DeleteKeyRemovesSelectionAndUndoRestoresIt()
@@ -17,6 +77,75 @@ namespace LanroRen.Tests
 			Assert.Equal(0, TestApp.Root.States.RefCount);
 			hkUndoSystem.Undo();
 			Assert.Same(a, TestApp.Root.States.Deref(0));
+		}
+
+		[Fact]
+		public void CopyAndPasteFromTheContextMenuDuplicatesAState()
+		{
+			hkState a = TestApp.AddState(10, 10);
+			hkDataStore.SelectSingleObject(null, a);
+			TestApp.Message("ContextMenuAction", "Copy");
+			hkDataStore.SelectSingleObject(null, TestApp.Root);
+			TestApp.Message("ContextMenuAction", "Paste");
+			Assert.Equal(2, TestApp.Root.States.RefCount);
+			Assert.Equal(a.Name, TestApp.Root.States.Deref(1).Name);
+		}
+
+		[Fact]
+		public void ControlShift7ConnectsAllStates()
+		{
+			TestApp.AddState(10, 10);
+			TestApp.AddState(10, 100);
+			TestApp.AddState(200, 10);
+			TestApp.Message("KeyDown", new KeyEventArgs(Keys.D7 | Keys.Control | Keys.Shift));
+			Assert.Equal(6, TestApp.Root.Transitions.RefCount);
+		}
+
+		[Fact]
+		public void DoubleClickZoomsIntoANestedGraphAndBackToTheParent()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkUndoSystem.BeginGroup("Nest");
+			hkBehaviorGraph inner = (hkBehaviorGraph)hkDataStore.AddNewNodeToState(a, hkClassEnum.BehaviorGraph, true);
+			hkUndoSystem.EndGroup();
+			TestApp.Call("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 2, 40, 35, 0));
+			TestApp.Call("OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 40, 35, 0));
+			TestApp.Call("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 2, 40, 35, 0));
+			Assert.Same(inner, TestApp.Editor.CurrentBehaviorGraph);
+			Assert.True(TestApp.Editor.ZoomToParent());
+			Assert.Same(TestApp.Root, TestApp.Editor.CurrentBehaviorGraph);
+		}
+
+		[Fact]
+		public void DroppingAnAnimationMakesAStateWithAClipNamedAfterIt()
+		{
+			hkAnimation walk = (hkAnimation)hkDataStore.Behaviors.EnumItems(-1, typeof(hkAnimation), "Walk", 1, -1)[0];
+			hkRefMaker<hkBaseNode> data = new hkRefMaker<hkBaseNode>();
+			data.AddRef(walk.RefEntryPoint);
+			Point screen = TestApp.Editor.PointToScreen(new Point(60, 60));
+			TestApp.Call("behaviorEditor_DragDrop", TestApp.Editor, new DragEventArgs(new DataObject(data), 0, screen.X, screen.Y, DragDropEffects.Copy, DragDropEffects.Copy));
+			hkState state = TestApp.Root.States.Deref(0);
+			Assert.Same(walk, ((hkClip)state.ChildNode.Deref(0)).Animation.Deref(0));
+			Assert.Equal("Walk", state.Name);
+		}
+
+		[Fact]
+		public void FixStateWidthsMessageWidensALongNamedState()
+		{
+			hkState a = TestApp.AddState(10, 10);
+			float before = a.W;
+			a.Name = "A state with a very long name indeed, longer than the default width";
+			TestApp.Message("FixStateWidths");
+			Assert.True(a.W > before);
+		}
+
+		[Fact]
+		public void ResetButtonOfTheRandomSeedSettingRestoresTheDefaultSeed()
+		{
+			Havok.Methods.setRandomSeed(7);
+			hkCallbackButtonAttrib reset = hkDataStore.Config.GetAttrib<hkCallbackButtonAttrib>("GraphView.RandomNumberSeed");
+			reset.Callback(hkDataStore.Config, "GraphView.RandomNumberSeed", null);
+			Assert.Equal(Havok.Methods.getDefaultRandomSeed(), Havok.Methods.getRandomSeed());
 		}
 	}
 }

@@ -26,6 +26,7 @@ namespace LanroRen.Tests
 				Editor = Find<hkBehaviorEditor>(Form);
 				Root = (hkBehaviorGraph)hkDataStore.Behaviors.EnumItems(-1, typeof(hkBehaviorGraph), "Root", 1, -1)[0];
 			}
+			Hold(Keys.None);
 			hkUndoSystem.BeginGroup("Reset");
 			foreach (hkBaseNode n in Root.States.DerefAllToList())
 				hkDataStore.DeleteObject(n);
@@ -56,6 +57,38 @@ namespace LanroRen.Tests
 					return m.Invoke(Editor, args);
 			}
 			throw new MissingMethodException(method);
+		}
+
+		// Holds the given modifier keys down as far as Control.ModifierKeys can tell.
+		public static void Hold(Keys modifiers)
+		{
+			Type x11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+			object keyboard = x11.GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			byte[] table = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(keyboard);
+			table[0x10] = (byte)((modifiers & Keys.Shift) != 0 ? 0x80 : 0);
+			table[0x11] = (byte)((modifiers & Keys.Control) != 0 ? 0x80 : 0);
+			table[0x12] = (byte)((modifiers & Keys.Alt) != 0 ? 0x80 : 0);
+			Assert.Equal(modifiers, Control.ModifierKeys);
+		}
+
+		// A press, a move through the middle to the end point, and a release.
+		public static void Drag(MouseButtons button, int x1, int y1, int x2, int y2)
+		{
+			Call("OnMouseDown", new MouseEventArgs(button, 1, x1, y1, 0));
+			Call("OnMouseMove", new MouseEventArgs(button, 0, (x1 + x2) / 2, (y1 + y2) / 2, 0));
+			Call("OnMouseMove", new MouseEventArgs(button, 0, x2, y2, 0));
+			Call("OnMouseUp", new MouseEventArgs(button, 1, x2, y2, 0));
+		}
+
+		public static void Click(MouseButtons button, int x, int y)
+		{
+			Call("OnMouseDown", new MouseEventArgs(button, 1, x, y, 0));
+			Call("OnMouseUp", new MouseEventArgs(button, 1, x, y, 0));
+		}
+
+		public static object Message(string message, object parm1 = null)
+		{
+			return hkMessagePump.Send(null, message, parm1);
 		}
 
 		public static hkState AddState(float x, float y)
