@@ -182,9 +182,12 @@ namespace LanroRen
 				Selection.SelectFromScratch(node, BuildParentTrace(node));
 		}
 
+		// One undo group, so the listeners see the change when it ends.
 		public static void SelectSingleObject(object sender, hkBaseNode node)
 		{
+			hkUndoSystem.BeginGroup("Select Object");
 			QuickSelectSingle(node);
+			hkUndoSystem.EndGroup();
 			hkMessagePump.Send(sender, "SelectionChange");
 		}
 	}

@@ -92,13 +92,16 @@ namespace LanroRen.Tests
 		}
 
 		[Fact]
-		public void ControlShift7ConnectsAllStates()
+		public void RKeyRenamesTheSelectedStateAfterItsAnimation()
 		{
-			TestApp.AddState(10, 10);
-			TestApp.AddState(10, 100);
-			TestApp.AddState(200, 10);
-			TestApp.Message("KeyDown", new KeyEventArgs(Keys.D7 | Keys.Control | Keys.Shift));
-			Assert.Equal(6, TestApp.Root.Transitions.RefCount);
+			hkAnimation run = (hkAnimation)hkDataStore.Behaviors.EnumItems(-1, typeof(hkAnimation), "Run", 1, -1)[0];
+			hkState a = TestApp.AddState(10, 10);
+			hkUndoSystem.BeginGroup("Clip");
+			((hkClip)hkDataStore.AddNewNodeToState(a, hkClassEnum.Clip, true)).Animation.AddRef(run.ParentNodes);
+			hkUndoSystem.EndGroup();
+			hkDataStore.SelectSingleObject(null, a);
+			TestApp.Message("KeyDown", new KeyEventArgs(Keys.R));
+			Assert.Equal("Run", a.Name);
 		}
 
 		[Fact]

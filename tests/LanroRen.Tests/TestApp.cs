@@ -75,6 +75,7 @@ namespace LanroRen.Tests
 		public static void Drag(MouseButtons button, int x1, int y1, int x2, int y2)
 		{
 			Call("OnMouseDown", new MouseEventArgs(button, 1, x1, y1, 0));
+			Call("OnMouseMove", new MouseEventArgs(button, 0, x1 + 1, y1 + 1, 0));
 			Call("OnMouseMove", new MouseEventArgs(button, 0, (x1 + x2) / 2, (y1 + y2) / 2, 0));
 			Call("OnMouseMove", new MouseEventArgs(button, 0, x2, y2, 0));
 			Call("OnMouseUp", new MouseEventArgs(button, 1, x2, y2, 0));
