@@ -115,7 +115,7 @@ namespace LanroRen
 		protected override void OnKeyDown(System.Windows.Forms.KeyEventArgs e)
 		{
 			// Pressing the DELETE key attempts to delete the selected objects
-			if (e.KeyValue == 46)
+			if ((int)e.KeyCode == 46)
 			{
 				// Deletion acts on the global selection held by hkDataStore, not on anything
 				// stored in this control, and marking the key handled stops further processing of
@@ -132,9 +132,10 @@ namespace LanroRen
 		////////////////////////////////////////////
 		protected bool OnGlobalKeyDown(KeyEventArgs e)
 		{
+			// Keys are compared by KeyCode: Mono's KeyValue also carries the modifier bits.
 			// The three inequality tests only reject G with exactly one modifier held;
 			// Ctrl+Shift+G still passes because ModifierKeys then equals none of the single flags.
-			if ((e.KeyValue == 71) &&										// [G]
+			if (((int)e.KeyCode == 71) &&										// [G]
 				(Control.ModifierKeys != Keys.Shift) &&	// shift[G]
 				(Control.ModifierKeys != Keys.Control) &&// ctrl[G]
 				(Control.ModifierKeys != Keys.Alt))		// alt[G]
@@ -150,7 +151,7 @@ namespace LanroRen
 
 			if (graphView != Parent)					// Behavior editor MUST have focus to process
 				return false;								// the rest of these...
-			else if ((e.KeyValue == 82) && (e.Control))		// ctrl[R]
+			else if (((int)e.KeyCode == 82) && (e.Control))		// ctrl[R]
 			{
 				// Ctrl+R shows the rename dialog modally and disposes it once it closes.
 				hkAutoRenameForm rename = new hkAutoRenameForm();
@@ -160,7 +161,7 @@ namespace LanroRen
 
 				return true;
 			}
-			else if ((e.KeyValue == 82) && !e.Control)	// [R] without ctrl
+			else if (((int)e.KeyCode == 82) && !e.Control)	// [R] without ctrl
 			{
 				// Plain R runs the rename form's OK handler directly with null sender and
 				// arguments, so the rename is applied without the dialog ever being shown.
@@ -171,7 +172,7 @@ namespace LanroRen
 
 				return true;
 			}
-			else if ((e.KeyValue == 65) && e.Control)	// ctrl[A]
+			else if (((int)e.KeyCode == 65) && e.Control)	// ctrl[A]
 			{
 				// Branches are tested in order and this one checks only Control, so Ctrl+Shift+A
 				// and Ctrl+Alt+A also select everything rather than just states or transitions.
@@ -180,21 +181,21 @@ namespace LanroRen
 
 				return true;
 			}
-			else if ((e.KeyValue == 65) && e.Shift)		// shift[A]
+			else if (((int)e.KeyCode == 65) && e.Shift)		// shift[A]
 			{
 				Select("states");
 				e.Handled = true;
 
 				return true;
 			}
-			else if ((e.KeyValue == 65) && e.Alt)		// alt[A]
+			else if (((int)e.KeyCode == 65) && e.Alt)		// alt[A]
 			{
 				Select("transitions");
 				e.Handled = true;
 
 				return true;
 			}
-			else if ((e.KeyValue == 90) && (e.Shift) &&
+			else if (((int)e.KeyCode == 90) && (e.Shift) &&
 					!e.Alt && !e.Control)				// shift[Z] only 
 			{
 				ZoomExtentsAll(null);
@@ -202,7 +203,7 @@ namespace LanroRen
 
 				return true;
 			}
-			else if ((e.KeyValue == 90) && (e.Modifiers & Keys.Alt) != 0)	// alt[Z]
+			else if (((int)e.KeyCode == 90) && (e.Modifiers & Keys.Alt) != 0)	// alt[Z]
 			{
 				// Alt is tested through the modifier mask, so Shift+Alt+Z, which the branch above
 				// rejects, zooms to the selection here.
@@ -211,7 +212,7 @@ namespace LanroRen
 
 				return true;
 			}
-			else if ((e.KeyValue == 55) && (e.Shift) &&
+			else if (((int)e.KeyCode == 55) && (e.Shift) &&
 				(e.Modifiers & Keys.Control) != 0)	// shift-ctrl-[7]
 			{
 				// Only Control is masked, so Ctrl+Shift+Alt+7 also triggers this branch.

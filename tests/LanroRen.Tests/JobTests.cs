@@ -92,6 +92,16 @@ namespace LanroRen.Tests
 		}
 
 		[Fact]
+		public void ControlShift7ConnectsAllStates()
+		{
+			TestApp.AddState(10, 10);
+			TestApp.AddState(10, 100);
+			TestApp.AddState(200, 10);
+			TestApp.Message("KeyDown", new KeyEventArgs(Keys.D7 | Keys.Control | Keys.Shift));
+			Assert.Equal(6, TestApp.Root.Transitions.RefCount);
+		}
+
+		[Fact]
 		public void RKeyRenamesTheSelectedStateAfterItsAnimation()
 		{
 			hkAnimation run = (hkAnimation)hkDataStore.Behaviors.EnumItems(-1, typeof(hkAnimation), "Run", 1, -1)[0];
