@@ -1,0 +1,242 @@
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Forms;
+using LanroRen;
+using Xunit;
+
+namespace LanroRen.Tests
+{
+	// The rules the jobs rest on: selection modifiers, the selection trace, wiring, deletion,
+	// undo, context-menu commands, zoom, settings and naming.
+	public class RuleTests
+	{
+		public RuleTests() { TestApp.Start(); }
+
+		private static void ClickWith(Keys modifiers, int x, int y)
+		{
+			TestApp.Hold(modifiers);
+			TestApp.Drag(MouseButtons.Left, x, y, x, y);
+			TestApp.Hold(Keys.None);
+		}
+
+		private static void ContextMenuOn(hkBaseNode node, string command)
+		{
+			typeof(hkBehaviorEditor).GetField("contextMenuSelection", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(TestApp.Editor, new List<hkBaseNode> { node });
+			TestApp.Message("ContextMenuAction", command);
+		}
+
+		[Fact]
+		public void LassoModifiersToggleAddAndSubtract()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 100);
+			hkDataStore.SelectSingleObject(null, a);
+			TestApp.Hold(Keys.Control);
+			TestApp.Drag(MouseButtons.Left, 5, 5, 200, 140);
+			Assert.Equal(new List<hkBaseNode> { b }, hkDataStore.Selections.DerefAllToList());
+			TestApp.Hold(Keys.Shift);
+			TestApp.Drag(MouseButtons.Left, 5, 5, 200, 60);
+			Assert.Equal(new List<hkBaseNode> { b, a }, hkDataStore.Selections.DerefAllToList());
+			TestApp.Hold(Keys.Shift | Keys.Alt);
+			TestApp.Drag(MouseButtons.Left, 5, 90, 200, 140);
+			TestApp.Hold(Keys.None);
+			Assert.Equal(new List<hkBaseNode> { a }, hkDataStore.Selections.DerefAllToList());
+		}
+
+		[Fact]
+		public void ClickingAStateSelectsItUnderItsGraph()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			ClickWith(Keys.None, 40, 35);
+			Assert.Same(a, hkDataStore.Selection.GetSelectedObject());
+			Assert.Same(TestApp.Root, hkDataStore.SelectionTrace.Deref(0));
+		}
+
+		[Fact]
+		public void SelectingAnObjectInTheTraceDropsTheTraceBelowIt()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkUndoSystem.BeginGroup("Nest");
+			hkBehaviorGraph inner = (hkBehaviorGraph)hkDataStore.AddNewNodeToState(a, hkClassEnum.BehaviorGraph, true);
+			hkState innerState = hkDataStore.CreateState(inner, 0, 0, true);
+			hkUndoSystem.EndGroup();
+			hkDataStore.SelectSingleObject(null, innerState);
+			Assert.Equal(new List<hkBaseNode> { inner, a, TestApp.Root }, hkDataStore.SelectionTrace.DerefAllToList());
+			hkDataStore.Selection.SelectExistingObjectOrParent(a, true);
+			Assert.Equal(new List<hkBaseNode> { TestApp.Root }, hkDataStore.SelectionTrace.DerefAllToList());
+			Assert.Same(a, hkDataStore.Selection.GetSelectedObject());
+		}
+
+		[Fact]
+		public void ASecondTransitionBetweenTheSameStatesMakesBothMultiple()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			TestApp.AddState(20, 150);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			Assert.Equal(2, TestApp.Root.Transitions.RefCount);
+			Assert.True(TestApp.Root.Transitions.Deref(0).DefaultMultiple);
+			Assert.NotSame(TestApp.Root.Transitions.Deref(0).Event.Deref(0), TestApp.Root.Transitions.Deref(1).Event.Deref(0));
+		}
+
+		[Fact]
+		public void DragOutOntoEmptySpaceMakesNoTransition()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 300, 300);
+			Assert.Equal(0, TestApp.Root.Transitions.RefCount);
+		}
+
+		[Fact]
+		public void DeletingAStateDeletesItsTransitions()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 150);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			hkDataStore.SelectSingleObject(null, b);
+			hkDataStore.DeleteSelectedObjects(true);
+			Assert.Equal(0, TestApp.Root.Transitions.RefCount);
+			Assert.Equal(0, a.TransitionsOut.RefCount);
+			Assert.Same(TestApp.Root, hkDataStore.Selection.GetSelectedObject());
+		}
+
+		[Fact]
+		public void UndoPutsAMovedStateBackInOneStep()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			TestApp.Drag(MouseButtons.Left, 40, 35, 90, 75);
+			hkUndoSystem.Undo();
+			Assert.Equal(20, a.X, 1);
+			Assert.Equal(20, a.Y, 1);
+			Assert.Equal(1, TestApp.Root.States.RefCount);
+		}
+
+		[Fact]
+		public void SetAsDefaultStartStateMovesTheStart()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 150);
+			Assert.Same(a, TestApp.Root.StartState.Deref(0));
+			ContextMenuOn(b, "Set as Default Start State");
+			Assert.Equal(new List<hkState> { b }, TestApp.Root.StartState.DerefAllToList());
+		}
+
+		[Fact]
+		public void WrapInsideBlendKeepsTheOldChildUnderTheBlend()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			ContextMenuOn(a, "Add Clip Node");
+			hkClip clip = (hkClip)a.ChildNode.Deref(0);
+			ContextMenuOn(a, "Wrap Inside Blend Node");
+			hkBlend blend = (hkBlend)a.ChildNode.Deref(0);
+			Assert.Equal(new List<hkBaseNode> { clip }, blend.ChildNodes.DerefAllToList());
+		}
+
+		[Fact]
+		public void MoveIntoNewBlendPutsTheSelectedStatesChildrenUnderOneNewState()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			ContextMenuOn(a, "Add Clip Node");
+			hkBaseNode clip = a.ChildNode.Deref(0);
+			hkDataStore.SelectSingleObject(null, a);
+			ContextMenuOn(a, "Move into New Blend");
+			Assert.Equal(1, TestApp.Root.States.RefCount);
+			hkBlend blend = (hkBlend)TestApp.Root.States.Deref(0).ChildNode.Deref(0);
+			Assert.Contains(clip, blend.ChildNodes.DerefAllToList());
+		}
+
+		[Fact]
+		public void WildCardTransitionHasNoSourceState()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkDataStore.SelectSingleObject(null, a);
+			TestApp.Message("ContextMenuAction", "Create Wild-Card Transition");
+			hkTransition t = TestApp.Root.Transitions.Deref(0);
+			Assert.Same(a, t.StateTo.Deref(0));
+			Assert.Equal(0, t.StateFrom.RefCount);
+			Assert.Same(t, hkDataStore.Selections.Deref(0));
+		}
+
+		[Fact]
+		public void PasteAfterCutKeepsTheChildAndTheTransitionBetweenCopiedStates()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 150);
+			ContextMenuOn(a, "Add Clip Node");
+			hkBaseNode clip = a.ChildNode.Deref(0);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			hkDataStore.SelectSingleObject(null, TestApp.Root);
+			hkDataStore.Selection.SelectChildren(new List<hkBaseNode> { a, b });
+			TestApp.Message("ContextMenuAction", "Cut");
+			Assert.Equal(0, TestApp.Root.States.RefCount);
+			TestApp.Message("ContextMenuAction", "Paste");
+			Assert.Equal(2, TestApp.Root.States.RefCount);
+			hkTransition t = TestApp.Root.Transitions.Deref(0);
+			Assert.Same(TestApp.Root.States.Deref(0), t.StateFrom.Deref(0));
+			Assert.Same(TestApp.Root.States.Deref(1), t.StateTo.Deref(0));
+			Assert.Same(clip, TestApp.Root.States.Deref(0).ChildNode.Deref(0));
+		}
+
+		[Fact]
+		public void WheelZoomFollowsTheReverseZoomSetting()
+		{
+			TestApp.Call("OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 50, 50, -120));
+			float forward = TestApp.Root.Zoom;
+			TestApp.Root.Zoom = 1;
+			hkDataStore.Config["General.ReverseZoomDirection"] = true;
+			TestApp.Message("ConfigEdited");
+			TestApp.Call("OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 50, 50, -120));
+			float reversed = TestApp.Root.Zoom;
+			hkDataStore.Config["General.ReverseZoomDirection"] = false;
+			TestApp.Message("ConfigEdited");
+			TestApp.Root.Zoom = 1;
+			Assert.True((forward - 1) * (reversed - 1) < 0);
+		}
+
+		[Fact]
+		public void ConfigEditedSetsTheTransitionEffectEventMode()
+		{
+			hkDataStore.Config["GraphView.TransitionEffectDefaultEventMode"] = "IgnoreFromGenerator";
+			TestApp.Message("ConfigEdited");
+			Assert.Equal(Havok.hkbTransitionEffect.EventMode.EVENT_MODE_IGNORE_FROM_GENERATOR, Havok.Methods.getTransitionEffectDefaultEventMode());
+			hkDataStore.Config["GraphView.TransitionEffectDefaultEventMode"] = "ProcessAll";
+			TestApp.Message("ConfigEdited");
+			Assert.Equal(Havok.hkbTransitionEffect.EventMode.EVENT_MODE_PROCESS_ALL, Havok.Methods.getTransitionEffectDefaultEventMode());
+		}
+
+		[Fact]
+		public void NewObjectsGetTheFirstUnusedNumber()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 150);
+			Assert.NotEqual(a.Name, b.Name);
+			Assert.StartsWith("State", b.Name);
+		}
+
+		[Fact]
+		public void AutoRenameNamesTransitionAndEventFromTheStates()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 150);
+			a.Name = "Idle";
+			b.Name = "Walk";
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			hkTransition t = TestApp.Root.Transitions.Deref(0);
+			Assert.Equal("Idle_to_Walk", t.Name);
+			Assert.Equal("to_Walk", t.Event.Deref(0).Name);
+		}
+
+		[Fact]
+		public void AGraphCannotBePickedAsAChildOfItself()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkUndoSystem.BeginGroup("Nest");
+			hkBehaviorGraph inner = (hkBehaviorGraph)hkDataStore.AddNewNodeToState(a, hkClassEnum.BehaviorGraph, true);
+			hkUndoSystem.EndGroup();
+			hkState b = TestApp.AddState(20, 150);
+			ContextMenuOn(b, "Add Clip Node");
+			List<hkIRefBase> targets = new List<hkIRefBase> { TestApp.Root.ParentNodes, b.ChildNode.Deref(0).ParentNodes, inner.ParentNodes };
+			Assert.Equal(new List<hkIRefBase> { TestApp.Root.ParentNodes, inner.ParentNodes }, hkSelectObjectsForm.GetCircularDependencies(inner, targets));
+		}
+	}
+}
