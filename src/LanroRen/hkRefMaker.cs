@@ -49,6 +49,8 @@ namespace LanroRen
 		protected object m_owner;
 		internal bool m_isBack;
 		internal List<hkIRefBase> m_refs = new List<hkIRefBase>();
+		// Each owner's back makers, which are the paths a message travels along.
+		internal static System.Runtime.CompilerServices.ConditionalWeakTable<object, List<hkRefMakerBase>> s_backMakers = new System.Runtime.CompilerServices.ConditionalWeakTable<object, List<hkRefMakerBase>>();
 
 		public object OwnerObj { get { return m_owner; } }
 
@@ -63,6 +65,8 @@ namespace LanroRen
 		{
 			m_owner = owner;
 			m_isBack = isBack;
+			if (isBack && owner != null)
+				s_backMakers.GetOrCreateValue(owner).Add(this);
 		}
 
 		public int RefCount { get { return m_refs.Count; } }
@@ -206,12 +210,11 @@ namespace LanroRen
 				List<object> next = new List<object>();
 				foreach (object o in current)
 				{
-					List<hkIRefBase> makers = new List<hkIRefBase>();
-					EnumAllRefs(o, makers, null);
-					foreach (hkIRefBase back in makers)
+					List<hkRefMakerBase> backs;
+					if (!hkRefMakerBase.s_backMakers.TryGetValue(o, out backs))
+						continue;
+					foreach (hkRefMakerBase back in backs)
 					{
-						if (!IsBack(back))
-							continue;
 						foreach (hkIRefBase peer in RefsOf(back).ToArray())
 						{
 							object q = peer.OwnerObj;
