@@ -125,7 +125,9 @@ namespace LanroRen.Tests
 			TestApp.Call("OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 40, 35, 0));
 			TestApp.Call("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 2, 40, 35, 0));
 			Assert.Same(inner, TestApp.Editor.CurrentBehaviorGraph);
-			Assert.True(TestApp.Editor.ZoomToParent());
+			hkBehaviorEditorToolbar toolbar = TestApp.Find<hkBehaviorEditorToolbar>(TestApp.Form);
+			Assert.True(toolbar.toolStripBE.Items[0].Enabled);
+			toolbar.toolStripBE.Items[0].PerformClick();
 			Assert.Same(TestApp.Root, TestApp.Editor.CurrentBehaviorGraph);
 		}
 
@@ -156,8 +158,17 @@ namespace LanroRen.Tests
 		public void ResetButtonOfTheRandomSeedSettingRestoresTheDefaultSeed()
 		{
 			Havok.Methods.setRandomSeed(7);
-			hkCallbackButtonAttrib reset = hkDataStore.Config.GetAttrib<hkCallbackButtonAttrib>("GraphView.RandomNumberSeed");
-			reset.Callback(hkDataStore.Config, "GraphView.RandomNumberSeed", null);
+			using (hkConfigForm settings = new hkConfigForm(hkDataStore.Config))
+			{
+				settings.Show();
+				Button reset = null;
+				foreach (Control c in TestApp.Find<TableLayoutPanel>(settings).Controls)
+				{
+					if (c is Button && c.Text == "Reset")
+						reset = (Button)c;
+				}
+				reset.PerformClick();
+			}
 			Assert.Equal(Havok.Methods.getDefaultRandomSeed(), Havok.Methods.getRandomSeed());
 		}
 	}
