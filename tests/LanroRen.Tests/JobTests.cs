@@ -92,6 +92,22 @@ namespace LanroRen.Tests
 		}
 
 		[Fact]
+		public void AddStatesWithClipNodesMakesAStatePerChosenAnimation()
+		{
+			TestApp.Answer<hkChooseAnimationForm>(delegate(hkChooseAnimationForm f)
+			{
+				ListBox list = TestApp.Find<ListBox>(f);
+				list.SetSelected(0, true);
+				list.SetSelected(1, true);
+				f.AcceptButton.PerformClick();
+			});
+			TestApp.Message("ContextMenuAction", "Add States with Clip Nodes...");
+			Assert.Equal(2, TestApp.Root.States.RefCount);
+			Assert.Equal("Run", TestApp.Root.States.Deref(0).Name);
+			Assert.Equal("Walk.hkx", ((hkClip)TestApp.Root.States.Deref(1).ChildNode.Deref(0)).Animation.Deref(0).Name);
+		}
+
+		[Fact]
 		public void ControlShift7ConnectsAllStates()
 		{
 			TestApp.AddState(10, 10);

@@ -87,6 +87,25 @@ namespace LanroRen.Tests
 			Call("OnMouseUp", new MouseEventArgs(button, 1, x, y, 0));
 		}
 
+		// Answers the next dialog of type T, once it is open, with answer.
+		public static void Answer<T>(Action<T> answer) where T : Form
+		{
+			EventHandler idle = null;
+			idle = delegate
+			{
+				foreach (Form f in Application.OpenForms)
+				{
+					if (f is T && f.Visible)
+					{
+						Application.Idle -= idle;
+						answer((T)f);
+						return;
+					}
+				}
+			};
+			Application.Idle += idle;
+		}
+
 		public static object Message(string message, object parm1 = null)
 		{
 			return hkMessagePump.Send(null, message, parm1);
