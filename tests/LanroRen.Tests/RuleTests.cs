@@ -80,6 +80,28 @@ namespace LanroRen.Tests
 		}
 
 		[Fact]
+		public void WithoutAutoCreatedEventsTheEventIsPickedInADialog()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			TestApp.AddState(20, 150);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			hkEvent existing = TestApp.Root.Transitions.Deref(0).Event.Deref(0);
+			hkDataStore.Config["GraphView.AutoCreateEvents"] = false;
+			TestApp.Message("ConfigEdited");
+			TestApp.Answer<hkSelectObjectsForm>(delegate(hkSelectObjectsForm f)
+			{
+				ListBox list = TestApp.Find<ListBox>(f);
+				list.SelectedIndex = list.Items.IndexOf(existing);
+				f.AcceptButton.PerformClick();
+			});
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			hkDataStore.Config["GraphView.AutoCreateEvents"] = true;
+			TestApp.Message("ConfigEdited");
+			Assert.Equal(2, TestApp.Root.Transitions.RefCount);
+			Assert.Same(existing, TestApp.Root.Transitions.Deref(1).Event.Deref(0));
+		}
+
+		[Fact]
 		public void DragOutOntoEmptySpaceMakesNoTransition()
 		{
 			hkState a = TestApp.AddState(20, 20);
