@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using LanroRen;
@@ -99,6 +100,53 @@ namespace LanroRen.Tests
 			TestApp.Message("ConfigEdited");
 			Assert.Equal(2, TestApp.Root.Transitions.RefCount);
 			Assert.Same(existing, TestApp.Root.Transitions.Deref(1).Event.Deref(0));
+		}
+
+		// Where the picker buffer, which the editor hit-tests transition ends in, marks an end
+		// with the given flag.
+		private static Point EndOfTransition(int flag)
+		{
+			TestApp.Call("DrawPickerBuffer");
+			Bitmap picker = (Bitmap)typeof(hkBehaviorEditor).GetField("m_pickerBuffer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(TestApp.Editor);
+			for (int y = 0; y < picker.Height; y++)
+			{
+				for (int x = 0; x < picker.Width; x++)
+				{
+					int cv = picker.GetPixel(x, y).ToArgb();
+					if (cv != ~0 && (cv & flag) != 0)
+						return new Point(x, y);
+				}
+			}
+			throw new Xunit.Sdk.XunitException("no transition end drawn");
+		}
+
+		[Fact]
+		public void DraggingATransitionEndOntoAnotherStateRewiresIt()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			TestApp.AddState(20, 150);
+			hkState c = TestApp.AddState(250, 150);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			hkTransition t = TestApp.Root.Transitions.Deref(0);
+			Point end = EndOfTransition(0x00100000);
+			TestApp.Drag(MouseButtons.Left, end.X, end.Y, 280, 165);
+			Assert.Same(c, t.StateTo.Deref(0));
+			Assert.Same(a, t.StateFrom.Deref(0));
+			Assert.Equal(1, c.TransitionsIn.RefCount);
+		}
+
+		[Fact]
+		public void ShiftZZoomsToShowAFarState()
+		{
+			hkState far = TestApp.AddState(3000, 2000);
+			TestApp.Message("KeyDown", new KeyEventArgs(Keys.Z | Keys.Shift));
+			float x = (far.X + TestApp.Root.OffsetX) * TestApp.Root.Zoom;
+			float y = (far.Y + TestApp.Root.OffsetY) * TestApp.Root.Zoom;
+			TestApp.Root.Zoom = 1;
+			TestApp.Root.OffsetX = 0;
+			TestApp.Root.OffsetY = 0;
+			Assert.InRange(x, 0, TestApp.Editor.Width);
+			Assert.InRange(y, 0, TestApp.Editor.Height);
 		}
 
 		[Fact]
