@@ -150,6 +150,15 @@ namespace LanroRen.Tests
 		}
 
 		[Fact]
+		public void OrganizeSeparatesStatesOnTopOfEachOther()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 20);
+			Assert.Equal(true, TestApp.Message("OrganizeBehaviorEditor"));
+			Assert.False(a.X == b.X && a.Y == b.Y);
+		}
+
+		[Fact]
 		public void DragOutOntoEmptySpaceMakesNoTransition()
 		{
 			hkState a = TestApp.AddState(20, 20);
