@@ -36,9 +36,10 @@ namespace LanroRen
 			}
 			animations.MouseDown += delegate(object sender, MouseEventArgs e)
 			{
-				hkAnimation anim = animations.SelectedItem as hkAnimation;
-				if (anim == null)
+				int index = animations.IndexFromPoint(e.Location);
+				if (index < 0)
 					return;
+				hkAnimation anim = (hkAnimation)animations.Items[index];
 				hkRefMaker<hkBaseNode> dragData = new hkRefMaker<hkBaseNode>();
 				dragData.AddRef(anim.RefEntryPoint);
 				animations.DoDragDrop(dragData, DragDropEffects.Copy);
