@@ -45,6 +45,21 @@ namespace LanroRen.Tests
 		}
 
 		[Fact]
+		public void SelectAllKeysTakeEverythingOrOnlyStatesOrOnlyTransitions()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			hkState b = TestApp.AddState(20, 150);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			hkTransition t = TestApp.Root.Transitions.Deref(0);
+			TestApp.Message("KeyDown", new KeyEventArgs(Keys.A | Keys.Control));
+			Assert.Equal(3, hkDataStore.Selections.RefCount);
+			TestApp.Message("KeyDown", new KeyEventArgs(Keys.A | Keys.Shift));
+			Assert.Equal(new List<hkBaseNode> { a, b }, hkDataStore.Selections.DerefAllToList());
+			TestApp.Message("KeyDown", new KeyEventArgs(Keys.A | Keys.Alt));
+			Assert.Equal(new List<hkBaseNode> { t }, hkDataStore.Selections.DerefAllToList());
+		}
+
+		[Fact]
 		public void ClickingAStateSelectsItUnderItsGraph()
 		{
 			hkState a = TestApp.AddState(20, 20);
