@@ -44,7 +44,7 @@ namespace LanroRen
 		{
 			List<List<hkIRefBase>> peers = new List<List<hkIRefBase>>();
 			foreach (hkIRefBase maker in Makers(node))
-				peers.Add(((hkRefMakerBase)maker).m_isBack ? new List<hkIRefBase>() : new List<hkIRefBase>(hkRefUtils.RefsOf(maker)));
+				peers.Add(hkRefUtils.IsBack(maker) ? new List<hkIRefBase>() : new List<hkIRefBase>(hkRefUtils.RefsOf(maker)));
 			return peers;
 		}
 

@@ -152,7 +152,7 @@ namespace LanroRen
 			return ((hkRefMakerBase)maker).m_refs;
 		}
 
-		private static bool IsBack(hkIRefBase maker)
+		internal static bool IsBack(hkIRefBase maker)
 		{
 			return ((hkRefMakerBase)maker).m_isBack;
 		}

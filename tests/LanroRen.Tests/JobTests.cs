@@ -134,9 +134,7 @@ namespace LanroRen.Tests
 		public void DoubleClickZoomsIntoANestedGraphAndBackToTheParent()
 		{
 			hkState a = TestApp.AddState(20, 20);
-			hkUndoSystem.BeginGroup("Nest");
-			hkBehaviorGraph inner = (hkBehaviorGraph)hkDataStore.AddNewNodeToState(a, hkClassEnum.BehaviorGraph, true);
-			hkUndoSystem.EndGroup();
+			hkBehaviorGraph inner = TestApp.NestGraph(a);
 			TestApp.Call("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 2, 40, 35, 0));
 			TestApp.Call("OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 40, 35, 0));
 			TestApp.Call("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 2, 40, 35, 0));

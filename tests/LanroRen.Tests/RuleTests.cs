@@ -72,10 +72,8 @@ namespace LanroRen.Tests
 		public void SelectingAnObjectInTheTraceDropsTheTraceBelowIt()
 		{
 			hkState a = TestApp.AddState(20, 20);
-			hkUndoSystem.BeginGroup("Nest");
-			hkBehaviorGraph inner = (hkBehaviorGraph)hkDataStore.AddNewNodeToState(a, hkClassEnum.BehaviorGraph, true);
+			hkBehaviorGraph inner = TestApp.NestGraph(a);
 			hkState innerState = hkDataStore.CreateState(inner, 0, 0, true);
-			hkUndoSystem.EndGroup();
 			hkDataStore.SelectSingleObject(null, innerState);
 			Assert.Equal(new List<hkBaseNode> { inner, a, TestApp.Root }, hkDataStore.SelectionTrace.DerefAllToList());
 			hkDataStore.Selection.SelectExistingObjectOrParent(a, true);
@@ -324,9 +322,7 @@ namespace LanroRen.Tests
 		public void AGraphCannotBePickedAsAChildOfItself()
 		{
 			hkState a = TestApp.AddState(20, 20);
-			hkUndoSystem.BeginGroup("Nest");
-			hkBehaviorGraph inner = (hkBehaviorGraph)hkDataStore.AddNewNodeToState(a, hkClassEnum.BehaviorGraph, true);
-			hkUndoSystem.EndGroup();
+			hkBehaviorGraph inner = TestApp.NestGraph(a);
 			hkState b = TestApp.AddState(20, 150);
 			ContextMenuOn(b, "Add Clip Node");
 			List<hkIRefBase> targets = new List<hkIRefBase> { TestApp.Root.ParentNodes, b.ChildNode.Deref(0).ParentNodes, inner.ParentNodes };

@@ -111,6 +111,15 @@ namespace LanroRen.Tests
 			return hkMessagePump.Send(null, message, parm1);
 		}
 
+		// Gives the state a new behaviour graph as its child.
+		public static hkBehaviorGraph NestGraph(hkState state)
+		{
+			hkUndoSystem.BeginGroup("Nest");
+			hkBehaviorGraph inner = (hkBehaviorGraph)hkDataStore.AddNewNodeToState(state, hkClassEnum.BehaviorGraph, true);
+			hkUndoSystem.EndGroup();
+			return inner;
+		}
+
 		public static hkState AddState(float x, float y)
 		{
 			hkUndoSystem.BeginGroup("Add");
