@@ -43,11 +43,12 @@ namespace LanroRen
 				hkRefMaker<hkBaseNode> dragData = new hkRefMaker<hkBaseNode>();
 				dragData.AddRef(anim.RefEntryPoint);
 				animations.DoDragDrop(dragData, DragDropEffects.Copy);
-				dragData.ClearRefs();
 			};
 
 			hkMessagePump.AddReceiver(delegate(object sender, string message, object parm1, object parm2, object parm3)
 			{
+				if (message == "SelectAllClipsUnderSelectedStates")
+					hkDataStore.SelectAllClipsUnderSelectedStates(sender);
 				return message == "GetCurrentFVRoot" ? root : null;
 			});
 			hkDataStore.Config.SetAttributes("General.ReverseZoomDirection", new hkExposeToUserAttrib(),

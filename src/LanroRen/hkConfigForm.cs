@@ -78,7 +78,16 @@ namespace LanroRen
 				else if (pair.Value is ComboBox)
 					m_config[pair.Key] = ((ComboBox)pair.Value).SelectedItem;
 				else
-					m_config[pair.Key] = Convert.ChangeType(pair.Value.Text, old.GetType(), System.Globalization.CultureInfo.InvariantCulture);
+				{
+					try
+					{
+						m_config[pair.Key] = Convert.ChangeType(pair.Value.Text, old.GetType(), System.Globalization.CultureInfo.InvariantCulture);
+					}
+					catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+					{
+						// Text that doesn't convert keeps the old value.
+					}
+				}
 			}
 			hkMessagePump.Send(this, "ConfigEdited");
 		}

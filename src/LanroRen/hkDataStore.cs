@@ -126,10 +126,11 @@ namespace LanroRen
 		}
 
 		// Deletes the selected objects, with the transitions of deleted states, and selects their
-		// parent.
+		// parent. As the menu's Delete, it leaves a selection of anything but states and
+		// transitions alone.
 		public static void DeleteSelectedObjects(bool sendMessages)
 		{
-			if (Selections.RefCount == 0)
+			if (Selections.RefCount == 0 || !Selections.DerefAllToList().TrueForAll(n => n is hkState || n is hkTransition))
 				return;
 			hkUndoSystem.BeginGroup("Delete");
 			List<hkBaseNode> toDelete = Selections.DerefAllToList();
@@ -155,6 +156,45 @@ namespace LanroRen
 			if (sendMessages)
 				hkMessagePump.Send(null, "ObjectsDeleted");
 			hkUndoSystem.EndGroup();
+		}
+
+		// Selects every clip under the selected states, going down through blends, modifier
+		// generators and the states of nested graphs, with the selection calls the editor's
+		// "(Root Only)" command makes for the direct clips.
+		public static void SelectAllClipsUnderSelectedStates(object sender)
+		{
+			List<hkBaseNode> clips = new List<hkBaseNode>();
+			foreach (hkState state in Selections.DerefAllToList().OfType<hkState>())
+				AddClipsUnder(state, clips);
+			if (clips.Count != 1)
+			{
+				Selections.ClearRefs();
+				foreach (hkBaseNode clip in clips)
+					Selections.AddRef(clip.RefEntryPoint);
+			}
+			else
+				Selection.SelectChildren(clips);
+			hkMessagePump.Send(sender, "SelectionChange");
+		}
+
+		private static void AddClipsUnder(hkBaseNode node, List<hkBaseNode> clips)
+		{
+			IEnumerable<hkBaseNode> children = Enumerable.Empty<hkBaseNode>();
+			if (node is hkState)
+				children = ((hkState)node).ChildNode.DerefAllToList();
+			else if (node is hkBlend)
+				children = ((hkBlend)node).ChildNodes.DerefAllToList();
+			else if (node is hkModifierGenerator)
+				children = ((hkModifierGenerator)node).ChildNode.DerefAllToList();
+			else if (node is hkBehaviorGraph)
+				children = ((hkBehaviorGraph)node).States.DerefAllToList();
+			foreach (hkBaseNode child in children)
+			{
+				if (child is hkClip && !clips.Contains(child))
+					clips.Add(child);
+				else if (child != null)
+					AddClipsUnder(child, clips);
+			}
 		}
 
 		public static bool SelectionContainsState()
@@ -241,9 +281,12 @@ namespace LanroRen
 				SelectFromScratch(obj, hkDataStore.BuildParentTrace(obj));
 		}
 
-		// The single selected object becomes the parent of the given children.
+		// The single selected object becomes the parent of the given children; with no children
+		// (null) the selection stays as it is.
 		public void SelectChildren(List<hkBaseNode> children)
 		{
+			if (children == null)
+				return;
 			List<hkBaseNode> trace = SelectionTrace.DerefAllToList();
 			if (IsSingleSelection())
 				trace.Insert(0, Selections.QuickDeref(0));

@@ -221,8 +221,7 @@ namespace LanroRen
 		public bool ValidCLI { get { return Get("ValidCLI", true); } set { Set("ValidCLI", value, true); } }
 	}
 
-	// A state machine. The playing-state members report what the engine plays; with no engine
-	// running nothing is active.
+	// A state machine.
 	public class hkBehaviorGraph : hkBaseNode, hkIGeneratorCLI
 	{
 		public hkRefMakerList<hkState> States;
@@ -241,6 +240,8 @@ namespace LanroRen
 		public float OffsetX { get { return Get("OffsetX", 0f); } set { Set("OffsetX", value, 0f); } }
 		public float OffsetY { get { return Get("OffsetY", 0f); } set { Set("OffsetY", value, 0f); } }
 		public bool ValidCLI { get { return Get("ValidCLI", true); } set { Set("ValidCLI", value, true); } }
+		// Stand-ins: these answer for the running animation engine, which this program doesn't
+		// have, so nothing is ever playing or in transition.
 		public bool IsInTransitionCLI { get { return false; } }
 		public int ActiveStateIdxCLI { get { return -1; } }
 		public int GetActiveStateIdx() { return -1; }
