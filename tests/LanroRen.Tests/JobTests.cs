@@ -15,12 +15,8 @@ namespace LanroRen.Tests
 		public void DrawsStatesOverTheBackground()
 		{
 			TestApp.AddState(20, 20);
-			using (Bitmap bmp = new Bitmap(TestApp.Editor.Width, TestApp.Editor.Height))
-			{
-				using (Graphics g = Graphics.FromImage(bmp))
-					TestApp.Call("OnPaint", new PaintEventArgs(g, new Rectangle(0, 0, bmp.Width, bmp.Height)));
+			using (Bitmap bmp = TestApp.Render())
 				Assert.NotEqual(bmp.GetPixel(bmp.Width - 5, bmp.Height - 5), bmp.GetPixel(40, 35));
-			}
 		}
 
 		[Fact]
@@ -83,10 +79,8 @@ namespace LanroRen.Tests
 		public void CopyAndPasteFromTheContextMenuDuplicatesAState()
 		{
 			hkState a = TestApp.AddState(10, 10);
-			hkDataStore.SelectSingleObject(null, a);
-			TestApp.Message("ContextMenuAction", "Copy");
-			hkDataStore.SelectSingleObject(null, TestApp.Root);
-			TestApp.Message("ContextMenuAction", "Paste");
+			TestApp.ContextMenu(30, 25, "Copy");
+			TestApp.ContextMenu(300, 300, "Paste");
 			Assert.Equal(2, TestApp.Root.States.RefCount);
 			Assert.Equal(a.Name, TestApp.Root.States.Deref(1).Name);
 		}
@@ -101,7 +95,7 @@ namespace LanroRen.Tests
 				list.SetSelected(1, true);
 				f.AcceptButton.PerformClick();
 			});
-			TestApp.Message("ContextMenuAction", "Add States with Clip Nodes...");
+			TestApp.ContextMenu(300, 300, "Add States with Clip Nodes...");
 			Assert.Equal(2, TestApp.Root.States.RefCount);
 			Assert.Equal("Run", TestApp.Root.States.Deref(0).Name);
 			Assert.Equal("Walk.hkx", ((hkClip)TestApp.Root.States.Deref(1).ChildNode.Deref(0)).Animation.Deref(0).Name);
@@ -169,19 +163,37 @@ namespace LanroRen.Tests
 		}
 
 		[Fact]
+		public void SettingsDialogChangesTransitionLabelsAndKeepsANumberThatDoesNotConvert()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			TestApp.AddState(20, 150);
+			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
+			hkDataStore.SelectSingleObject(null, TestApp.Root);
+			Bitmap eventNames = TestApp.Render();
+			using (hkConfigForm settings = new hkConfigForm(hkDataStore.Config))
+			{
+				settings.Show();
+				TableLayoutPanel table = TestApp.Find<TableLayoutPanel>(settings);
+				// Each setting's editor follows its label.
+				((ComboBox)table.Controls[table.Controls.GetChildIndex(TestApp.FindText(table, "GraphView.TransitionLabel")) + 1]).SelectedItem = "None";
+				table.Controls[table.Controls.GetChildIndex(TestApp.FindText(table, "GraphView.TransitionLabelShowFactor")) + 1].Text = "abc";
+				settings.AcceptButton.PerformClick();
+			}
+			Bitmap noLabels = TestApp.Render();
+			hkDataStore.Config["GraphView.TransitionLabel"] = "EventName";
+			TestApp.Message("ConfigEdited");
+			Assert.Equal(0.75f, hkDataStore.Config["GraphView.TransitionLabelShowFactor"]);
+			Assert.False(TestApp.SamePixels(eventNames, noLabels));
+		}
+
+		[Fact]
 		public void ResetButtonOfTheRandomSeedSettingRestoresTheDefaultSeed()
 		{
 			Havok.Methods.setRandomSeed(7);
 			using (hkConfigForm settings = new hkConfigForm(hkDataStore.Config))
 			{
 				settings.Show();
-				Button reset = null;
-				foreach (Control c in TestApp.Find<TableLayoutPanel>(settings).Controls)
-				{
-					if (c is Button && c.Text == "Reset")
-						reset = (Button)c;
-				}
-				reset.PerformClick();
+				((Button)TestApp.FindText(TestApp.Find<TableLayoutPanel>(settings), "Reset")).PerformClick();
 			}
 			Assert.Equal(Havok.Methods.getDefaultRandomSeed(), Havok.Methods.getRandomSeed());
 		}

@@ -20,10 +20,9 @@ namespace LanroRen.Tests
 			TestApp.Hold(Keys.None);
 		}
 
-		private static void ContextMenuOn(hkBaseNode node, string command)
+		private static void ContextMenuOn(hkState state, string command)
 		{
-			typeof(hkBehaviorEditor).GetField("contextMenuSelection", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(TestApp.Editor, new List<hkBaseNode> { node });
-			TestApp.Message("ContextMenuAction", command);
+			TestApp.ContextMenu((int)state.X + 20, (int)state.Y + 15, command);
 		}
 
 		[Fact]
@@ -167,7 +166,7 @@ namespace LanroRen.Tests
 		{
 			hkState a = TestApp.AddState(20, 20);
 			hkState b = TestApp.AddState(20, 20);
-			Assert.Equal(true, TestApp.Message("OrganizeBehaviorEditor"));
+			TestApp.Find<hkBehaviorEditorToolbar>(TestApp.Form).toolStripBE.Items[1].PerformClick();
 			Assert.False(a.X == b.X && a.Y == b.Y);
 		}
 
@@ -189,6 +188,16 @@ namespace LanroRen.Tests
 			hkDataStore.DeleteSelectedObjects(true);
 			Assert.Equal(0, TestApp.Root.Transitions.RefCount);
 			Assert.Equal(0, a.TransitionsOut.RefCount);
+			Assert.Same(TestApp.Root, hkDataStore.Selection.GetSelectedObject());
+		}
+
+		[Fact]
+		public void DeleteWithTheGraphSelectedLeavesItsStates()
+		{
+			TestApp.AddState(20, 20);
+			hkDataStore.SelectSingleObject(null, TestApp.Root);
+			TestApp.Call("OnKeyDown", new KeyEventArgs(Keys.Delete));
+			Assert.Equal(1, TestApp.Root.States.RefCount);
 			Assert.Same(TestApp.Root, hkDataStore.Selection.GetSelectedObject());
 		}
 
@@ -225,6 +234,17 @@ namespace LanroRen.Tests
 		}
 
 		[Fact]
+		public void SelectClipsWithinStateAllFindsAClipUnderABlend()
+		{
+			hkState a = TestApp.AddState(20, 20);
+			ContextMenuOn(a, "Add Clip Node");
+			hkClip clip = (hkClip)a.ChildNode.Deref(0);
+			ContextMenuOn(a, "Wrap Inside Blend Node");
+			ContextMenuOn(a, "Select Clips Within State (All)");
+			Assert.Equal(new List<hkBaseNode> { clip }, hkDataStore.Selections.DerefAllToList());
+		}
+
+		[Fact]
 		public void MoveIntoNewBlendPutsTheSelectedStatesChildrenUnderOneNewState()
 		{
 			hkState a = TestApp.AddState(20, 20);
@@ -241,8 +261,7 @@ namespace LanroRen.Tests
 		public void WildCardTransitionHasNoSourceState()
 		{
 			hkState a = TestApp.AddState(20, 20);
-			hkDataStore.SelectSingleObject(null, a);
-			TestApp.Message("ContextMenuAction", "Create Wild-Card Transition");
+			ContextMenuOn(a, "Create Wild-Card Transition");
 			hkTransition t = TestApp.Root.Transitions.Deref(0);
 			Assert.Same(a, t.StateTo.Deref(0));
 			Assert.Equal(0, t.StateFrom.RefCount);
@@ -259,9 +278,9 @@ namespace LanroRen.Tests
 			TestApp.Drag(MouseButtons.Left, (int)(a.X + a.W - 5), 35, 40, 165);
 			hkDataStore.SelectSingleObject(null, TestApp.Root);
 			hkDataStore.Selection.SelectChildren(new List<hkBaseNode> { a, b });
-			TestApp.Message("ContextMenuAction", "Cut");
+			ContextMenuOn(a, "Cut");
 			Assert.Equal(0, TestApp.Root.States.RefCount);
-			TestApp.Message("ContextMenuAction", "Paste");
+			TestApp.ContextMenu(300, 300, "Paste");
 			Assert.Equal(2, TestApp.Root.States.RefCount);
 			hkTransition t = TestApp.Root.Transitions.Deref(0);
 			Assert.Same(TestApp.Root.States.Deref(0), t.StateFrom.Deref(0));

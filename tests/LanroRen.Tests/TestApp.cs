@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using LanroRen;
@@ -48,6 +49,38 @@ namespace LanroRen.Tests
 			return null;
 		}
 
+		public static Control FindText(Control parent, string text)
+		{
+			foreach (Control c in parent.Controls)
+			{
+				if (c.Text == text)
+					return c;
+			}
+			return null;
+		}
+
+		// The editor drawn by its own OnPaint.
+		public static Bitmap Render()
+		{
+			Bitmap bmp = new Bitmap(Editor.Width, Editor.Height);
+			using (Graphics g = Graphics.FromImage(bmp))
+				Call("OnPaint", new PaintEventArgs(g, new Rectangle(0, 0, bmp.Width, bmp.Height)));
+			return bmp;
+		}
+
+		public static bool SamePixels(Bitmap a, Bitmap b)
+		{
+			for (int y = 0; y < a.Height; y++)
+			{
+				for (int x = 0; x < a.Width; x++)
+				{
+					if (a.GetPixel(x, y) != b.GetPixel(x, y))
+						return false;
+				}
+			}
+			return true;
+		}
+
 		// Calls a member of the editor that only the window system reaches, such as OnMouseDown.
 		public static object Call(string method, params object[] args)
 		{
@@ -85,6 +118,34 @@ namespace LanroRen.Tests
 		{
 			Call("OnMouseDown", new MouseEventArgs(button, 1, x, y, 0));
 			Call("OnMouseUp", new MouseEventArgs(button, 1, x, y, 0));
+		}
+
+		// A right-button click at (x, y), which opens the editor's context menu, then a click on its
+		// item named item once the menu is open, as the menu's own mouse release does it.
+		public static void ContextMenu(int x, int y, string item)
+		{
+			MenuItem clicked = null;
+			EventHandler idle = null;
+			idle = delegate
+			{
+				object tracker = typeof(Control).GetProperty("ActiveTracker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
+				if (tracker == null)
+					return;
+				Application.Idle -= idle;
+				Menu menu = (Menu)tracker.GetType().GetField("TopMenu").GetValue(tracker);
+				tracker.GetType().GetMethod("Deactivate", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(tracker, null);
+				foreach (MenuItem mi in menu.MenuItems)
+				{
+					if (mi.Text == item && mi.Enabled)
+						clicked = mi;
+				}
+				if (clicked != null)
+					clicked.PerformClick();
+			};
+			Application.Idle += idle;
+			Click(MouseButtons.Right, x, y);
+			Application.Idle -= idle;
+			Assert.True(clicked != null, "no enabled item " + item);
 		}
 
 		// Answers the next dialog of type T, once it is open, with answer.
