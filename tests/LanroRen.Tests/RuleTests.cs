@@ -223,7 +223,7 @@ namespace LanroRen.Tests
 		}
 
 		[Fact]
-		public void WrapInsideBlendKeepsTheOldChildUnderTheBlend()
+		public void WrapInsideBlendKeepsTheOldChildWhereSelectClipsAllFindsIt()
 		{
 			hkState a = TestApp.AddState(20, 20);
 			ContextMenuOn(a, "Add Clip Node");
@@ -231,15 +231,6 @@ namespace LanroRen.Tests
 			ContextMenuOn(a, "Wrap Inside Blend Node");
 			hkBlend blend = (hkBlend)a.ChildNode.Deref(0);
 			Assert.Equal(new List<hkBaseNode> { clip }, blend.ChildNodes.DerefAllToList());
-		}
-
-		[Fact]
-		public void SelectClipsWithinStateAllFindsAClipUnderABlend()
-		{
-			hkState a = TestApp.AddState(20, 20);
-			ContextMenuOn(a, "Add Clip Node");
-			hkClip clip = (hkClip)a.ChildNode.Deref(0);
-			ContextMenuOn(a, "Wrap Inside Blend Node");
 			ContextMenuOn(a, "Select Clips Within State (All)");
 			Assert.Equal(new List<hkBaseNode> { clip }, hkDataStore.Selections.DerefAllToList());
 		}
