@@ -130,10 +130,10 @@ namespace LanroRen
 		// transitions alone.
 		public static void DeleteSelectedObjects(bool sendMessages)
 		{
-			if (Selections.RefCount == 0 || !Selections.DerefAllToList().TrueForAll(n => n is hkState || n is hkTransition))
+			List<hkBaseNode> toDelete = Selections.DerefAllToList();
+			if (toDelete.Count == 0 || !toDelete.TrueForAll(n => n is hkState || n is hkTransition))
 				return;
 			hkUndoSystem.BeginGroup("Delete");
-			List<hkBaseNode> toDelete = Selections.DerefAllToList();
 			foreach (hkState state in toDelete.ToArray().OfType<hkState>())
 			{
 				toDelete.AddRange(state.TransitionsIn.DerefAllToList());
