@@ -744,6 +744,7 @@ namespace LanroRen
 						// The top-left pixel colour is taken as the cursor bitmap's background and
 						// made transparent.
 						zoomBitmap.MakeTransparent(zoomBitmap.GetPixel(0, 0));
+						gr.Dispose();
 
 						IntPtr Hicon = zoomBitmap.GetHicon();
 						Cursor c = new Cursor(Hicon);

@@ -784,6 +784,7 @@ namespace LanroRen
 				if ( f.NewSelectionTargets.Count > 0 && f.NewSelectionTargets[0] != null )
 					newEvent = f.NewSelectionTargets[0].OwnerObj as hkEvent;
 			}
+			f.Dispose();
 			return r;
 		}
 

@@ -627,13 +627,13 @@ namespace LanroRen
         /// Handles an animation dropped on the view: converts the drop point to internal
         /// coordinates and, inside one undo group, creates a clip node referencing the animation,
         /// wraps it in a new state at that point and announces the state. Dropped data of any other
-        /// kind is ignored.
+        /// kind, or a drop while no graph is shown, is ignored.
         /// </summary>
         private void behaviorEditor_DragDrop(object sender, DragEventArgs e)
         {
             var dragData = e.Data.GetData(typeof(hkRefMaker<hkBaseNode>)) as hkRefMaker<hkBaseNode>;
-            hkAnimation anim = dragData.QuickDeref(0) as hkAnimation;
-            if (anim == null)
+            hkAnimation anim = dragData != null ? dragData.QuickDeref(0) as hkAnimation : null;
+            if (anim == null || m_currentBehaviorGraph == null)
             {
                 return;
             }
@@ -690,7 +690,7 @@ namespace LanroRen
         private void behaviorEditor_DragEffect(object sender, DragEventArgs e)
         {
             var dragData = e.Data.GetData(typeof(hkRefMaker<hkBaseNode>)) as hkRefMaker<hkBaseNode>;
-            hkAnimation anim = dragData.QuickDeref(0) as hkAnimation;
+            hkAnimation anim = dragData != null ? dragData.QuickDeref(0) as hkAnimation : null;
             if (anim != null)
             {
                 e.Effect = e.AllowedEffect;

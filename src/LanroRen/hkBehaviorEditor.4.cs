@@ -460,6 +460,7 @@ namespace LanroRen
                     hkDataStore.Selection.SelectChild(state);
                     hkMessagePump.Send(this, "SelectionChange", null, null, null);
                 }
+                picker.Dispose();
             }
             else if (i.Text == "Add State with Modifier Generator Node")
             {
@@ -654,6 +655,7 @@ namespace LanroRen
             dialogResult = dialog.ShowDialog();
 
             dialog.CreateMultipleClips(parentFile, clips);
+            dialog.Dispose();
         }
 
         /// <summary>
@@ -729,17 +731,17 @@ namespace LanroRen
                 if (behavior.IsInTransitionCLI == true)
                 {
                     int activeTransit = behavior.GetActiveTransitionIdx();
-                    if (activeTransit > -1 && activeTransit < behavior.States.RefCount)
+                    if (activeTransit > -1 && activeTransit < behavior.Transitions.RefCount)
                     {
-                        m_allActiveItems[behavior] = behavior.States.Deref(activeTransit);
+                        m_allActiveItems[behavior] = behavior.Transitions.Deref(activeTransit);
                     }
                 }
                 else if (behavior.ActiveStateIdxCLI != -1)
                 {
                     int animIdx = behavior.GetActiveStateIdx();
-                    if (animIdx != -1 && animIdx < behavior.Transitions.RefCount)
+                    if (animIdx != -1 && animIdx < behavior.States.RefCount)
                     {
-                        m_allActiveItems[behavior] = behavior.Transitions.Deref(animIdx);
+                        m_allActiveItems[behavior] = behavior.States.Deref(animIdx);
                     }
                 }
             }

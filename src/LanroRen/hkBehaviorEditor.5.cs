@@ -448,6 +448,7 @@ namespace LanroRen
                 g.DrawLine(antsPen, right, top, right, bottom);
                 g.DrawLine(antsPen, right, bottom, left, bottom);
                 g.DrawLine(antsPen, left, bottom, left, top);
+                antsPen.Dispose();
                 g.SmoothingMode = SmoothingMode.HighQuality;
             }
         }
@@ -716,7 +717,7 @@ namespace LanroRen
             {
                 // The highlight frame sits 2 pixels outside the state; the 4-pixel pen is centred
                 // on that line, so after the body is drawn over it only a ring remains visible.
-                g.DrawRectangle(linePen, tempX - 2, tempY - 2, w + stripW + 3, h + 4);
+                g.DrawRectangle(linePen, tempX - 2, tempY - 2, w + stripW + 4, h + 4);
             }
             else if (shadow)
             {
@@ -784,7 +785,10 @@ namespace LanroRen
 
             for (int i = 0; i < CurrentBehaviorGraph.States.RefCount; i++)
             {
-                retVal |= StateOffscreenDirection(CurrentBehaviorGraph.States.Deref(i));
+                if (CurrentBehaviorGraph.States.Deref(i) != null)
+                {
+                    retVal |= StateOffscreenDirection(CurrentBehaviorGraph.States.Deref(i));
+                }
             }
 
             return retVal;

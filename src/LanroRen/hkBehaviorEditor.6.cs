@@ -160,7 +160,10 @@ namespace LanroRen
                     x = x - (w / 2);
                     y = y - (h / 2);
 
-                    pen = new Pen(pen.Color, pen.Width);
+                    Pen dashed = new Pen(pen.Color, pen.Width);
+                    if (disabled || picker)
+                        pen.Dispose();
+                    pen = dashed;
                     pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
                     pen.DashOffset = m_antsOffset * 0.5f;
                     disabled = true;
@@ -173,7 +176,10 @@ namespace LanroRen
                     x2 = x2 - (w2 / 2);
                     y2 = y2 - (h2 / 2);
 
-                    pen = new Pen(pen.Color, pen.Width);
+                    Pen dashed = new Pen(pen.Color, pen.Width);
+                    if (disabled || picker)
+                        pen.Dispose();
+                    pen = dashed;
                     pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
                     pen.DashOffset = m_antsOffset * 0.5f;
                     disabled = true;
@@ -723,6 +729,7 @@ namespace LanroRen
             gSS.Dispose();
             screenShot.Dispose();
             g.Dispose();
+            zoomInGraphOitline.Dispose();
 
             m_doingZoomEffect = false;
         }

@@ -150,6 +150,13 @@ namespace LanroRen.Tests
 			hkState state = TestApp.Root.States.Deref(0);
 			Assert.Same(walk, ((hkClip)state.ChildNode.Deref(0)).Animation.Deref(0));
 			Assert.Equal("Walk", state.Name);
+
+			// A file dragged over the view or dropped on it is refused and adds nothing.
+			DragEventArgs files = new DragEventArgs(new DataObject(DataFormats.FileDrop, new string[] { "Walk.hkx" }), 0, screen.X, screen.Y, DragDropEffects.Copy, DragDropEffects.None);
+			TestApp.Call("behaviorEditor_DragEffect", TestApp.Editor, files);
+			TestApp.Call("behaviorEditor_DragDrop", TestApp.Editor, files);
+			Assert.Equal(DragDropEffects.None, files.Effect);
+			Assert.Equal(1, TestApp.Root.States.RefCount);
 		}
 
 		[Fact]
