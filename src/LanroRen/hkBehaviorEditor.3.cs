@@ -633,7 +633,7 @@ namespace LanroRen
         {
             var dragData = e.Data.GetData(typeof(hkRefMaker<hkBaseNode>)) as hkRefMaker<hkBaseNode>;
             hkAnimation anim = dragData != null ? dragData.QuickDeref(0) as hkAnimation : null;
-            if (anim == null || m_currentBehaviorGraph == null)
+            if (anim == null || NoGraph())
             {
                 return;
             }
