@@ -304,7 +304,7 @@ namespace LanroRen
                 DialogResult result;
                 // The chooser turns the picked animations into clips in the current graph's file.
                 // The dialog result is examined only after that call returns.
-                this.CreateMultipleClips( ((hkRefFileItemBase) this.m_currentBehaviorGraph).ParentFile.QuickDeref(0), out list, out result);
+                this.CreateMultipleClips( this.m_currentBehaviorGraph.ParentFile.QuickDeref(0), out list, out result);
                 
                 if( result == DialogResult.OK)
                 {
@@ -314,7 +314,7 @@ namespace LanroRen
                         // An OK with no animations picked still creates one state, holding a
                         // freshly created clip. The 50 is passed to CreateObject as it stands.
                         hkState state = CreateStateNoMessages(downX, downY);
-                        hkClip clip = hkDataStore.CreateObject(typeof(hkClip), (((hkRefFileItemBase)state).ParentFile.QuickDeref(0)), 50) as hkClip;
+                        hkClip clip = hkDataStore.CreateObject(typeof(hkClip), state.ParentFile.QuickDeref(0), 50) as hkClip;
                         state.ChildNode.AddRef(clip.ParentNodes);
                         hkDataStore.SendObjectsAddedMessage(state, false);
 
@@ -357,7 +357,7 @@ namespace LanroRen
             {
                 List<hkClip> list;
                 DialogResult result;
-                this.CreateMultipleClips(((hkRefFileItemBase)this.m_currentBehaviorGraph).ParentFile.QuickDeref(0), out list, out result);
+                this.CreateMultipleClips(this.m_currentBehaviorGraph.ParentFile.QuickDeref(0), out list, out result);
 
                 if (result == DialogResult.OK)
                 {
@@ -392,7 +392,7 @@ namespace LanroRen
             {
                 List<hkClip> list;
                 DialogResult result;
-                this.CreateMultipleClips(((hkRefFileItemBase)this.m_currentBehaviorGraph).ParentFile.QuickDeref(0), out list, out result);
+                this.CreateMultipleClips(this.m_currentBehaviorGraph.ParentFile.QuickDeref(0), out list, out result);
 
                 if (result == DialogResult.OK)
                 {                    

@@ -322,7 +322,7 @@ namespace LanroRen
 									hkRefFile hBehaviorFile = behaviorFileReference.BehaviorFile.QuickDeref(0);
 									if ( (hBehaviorFile.ChildItems.QuickDeref(0) as hkBehaviorGraph) != null )
 									{
-										hkDataStore.SelectSingleObject(this, (hkBehaviorGraph)(hBehaviorFile.ChildItems.QuickDeref(0) as hkBehaviorGraph));
+										hkDataStore.SelectSingleObject(this, hBehaviorFile.ChildItems.QuickDeref(0) as hkBehaviorGraph);
 										found = true;
 									}
 								}

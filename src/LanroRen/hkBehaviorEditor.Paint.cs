@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using LanroRen;
 
 using CustomDlgs;
 
@@ -24,8 +23,6 @@ using CustomDlgs;
 //
 
 
-using LanroRen._hkBehaviorEditor;
-using LanroRen._hkBehaviorGraph;
 
 namespace LanroRen
 {
@@ -294,8 +291,7 @@ namespace LanroRen
                         m_hiliteColor = m_hiliteDimColor;
                         hkState parentState = parent as hkState;
                         bool secondary = true;
-                        // The object casts make this a plain reference comparison.
-                        if (trace.Contains(parentState) || (object)selected == (object)parentState)
+                        if (trace.Contains(parentState) || selected == parentState)
                         {
                             secondary = false;
                         }
@@ -477,10 +473,10 @@ namespace LanroRen
         /// </summary>
         protected void UpdateZoomDependentVariables()
         {
-            float size = 9 * zoom;
-            if (size < 7)
+            float size = k_defaultFontSize * zoom;
+            if (size < k_minFontSize)
             {
-                size = 7;
+                size = k_minFontSize;
             }
             if (m_stateFont != null)
             {
@@ -488,10 +484,10 @@ namespace LanroRen
             }
             m_stateFont = new Font("Arial", size);
 
-            size = 8 * zoom;
-            if (size < 7)
+            size = k_defaultTransitionFontSize * zoom;
+            if (size < k_minFontSize)
             {
-                size = 7;
+                size = k_minFontSize;
             }
             if (m_transitionFont != null)
             {
@@ -533,8 +529,8 @@ namespace LanroRen
             m_lineColorPen = new Pen(LineColor, 1);
             m_lineColorPenThick = new Pen(LineColor, 3);
 
-            m_stateFont = new Font("Arial", 9.0f);
-            m_transitionFont = new Font("Arial", 8.0f);
+            m_stateFont = new Font("Arial", k_defaultFontSize);
+            m_transitionFont = new Font("Arial", k_defaultTransitionFontSize);
 
             // Centred both ways so that a state's name sits in the middle of its body rectangle.
             m_stateStringFormat = new StringFormat();

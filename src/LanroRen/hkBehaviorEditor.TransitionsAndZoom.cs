@@ -822,7 +822,7 @@ namespace LanroRen
             Graphics bmpout = Graphics.FromImage(returnImage);
             IntPtr hdcScreen = g.GetHdc();
             IntPtr hdcBitmap = bmpout.GetHdc();
-            BitBlt(hdcBitmap, 0, 0, win.ClientRectangle.Width, win.ClientRectangle.Height, hdcScreen, 0, 0, 0x00CC0020);
+            BitBlt(hdcBitmap, 0, 0, win.ClientRectangle.Width, win.ClientRectangle.Height, hdcScreen, 0, 0, (int)CopyPixelOperation.SourceCopy);
 
             // While a handle from GetHdc is held, its Graphics can't be drawn with, so both
             // handles are released before the Graphics objects are disposed.

@@ -37,7 +37,7 @@ namespace LanroRen
 		private Timer m_antsTimer;
 		/// <summary>
 		/// Mask of MouseButtons values for the current gesture, so left plus right reads as
-		/// 0x100000 | 0x200000 = 3145728.
+		/// MouseButtons.Left | MouseButtons.Right.
 		/// </summary>
 		private int buttons = 0;
 
@@ -115,7 +115,7 @@ namespace LanroRen
 		protected override void OnKeyDown(System.Windows.Forms.KeyEventArgs e)
 		{
 			// Pressing the DELETE key attempts to delete the selected objects
-			if ((int)e.KeyCode == 46)
+			if (e.KeyCode == Keys.Delete)
 			{
 				// Deletion acts on the global selection held by hkDataStore, not on anything
 				// stored in this control, and marking the key handled stops further processing of
@@ -135,7 +135,7 @@ namespace LanroRen
 			// Keys are compared by KeyCode: Mono's KeyValue also carries the modifier bits.
 			// The three inequality tests only reject G with exactly one modifier held;
 			// Ctrl+Shift+G still passes because ModifierKeys then equals none of the single flags.
-			if (((int)e.KeyCode == 71) &&										// [G]
+			if ((e.KeyCode == Keys.G) &&										// [G]
 				(Control.ModifierKeys != Keys.Shift) &&	// shift[G]
 				(Control.ModifierKeys != Keys.Control) &&// ctrl[G]
 				(Control.ModifierKeys != Keys.Alt))		// alt[G]
@@ -151,7 +151,7 @@ namespace LanroRen
 
 			if (graphView != Parent)					// Behavior editor MUST have focus to process
 				return false;								// the rest of these...
-			else if (((int)e.KeyCode == 82) && (e.Control))		// ctrl[R]
+			else if ((e.KeyCode == Keys.R) && (e.Control))		// ctrl[R]
 			{
 				// Ctrl+R shows the rename dialog modally and disposes it once it closes.
 				hkAutoRenameForm rename = new hkAutoRenameForm();
@@ -161,7 +161,7 @@ namespace LanroRen
 
 				return true;
 			}
-			else if (((int)e.KeyCode == 82) && !e.Control)	// [R] without ctrl
+			else if ((e.KeyCode == Keys.R) && !e.Control)	// [R] without ctrl
 			{
 				// Plain R runs the rename form's OK handler directly with null sender and
 				// arguments, so the rename is applied without the dialog ever being shown.
@@ -172,7 +172,7 @@ namespace LanroRen
 
 				return true;
 			}
-			else if (((int)e.KeyCode == 65) && e.Control)	// ctrl[A]
+			else if ((e.KeyCode == Keys.A) && e.Control)	// ctrl[A]
 			{
 				// Branches are tested in order and this one checks only Control, so Ctrl+Shift+A
 				// and Ctrl+Alt+A also select everything rather than just states or transitions.
@@ -181,21 +181,21 @@ namespace LanroRen
 
 				return true;
 			}
-			else if (((int)e.KeyCode == 65) && e.Shift)		// shift[A]
+			else if ((e.KeyCode == Keys.A) && e.Shift)		// shift[A]
 			{
 				Select("states");
 				e.Handled = true;
 
 				return true;
 			}
-			else if (((int)e.KeyCode == 65) && e.Alt)		// alt[A]
+			else if ((e.KeyCode == Keys.A) && e.Alt)		// alt[A]
 			{
 				Select("transitions");
 				e.Handled = true;
 
 				return true;
 			}
-			else if (((int)e.KeyCode == 90) && (e.Shift) &&
+			else if ((e.KeyCode == Keys.Z) && (e.Shift) &&
 					!e.Alt && !e.Control)				// shift[Z] only 
 			{
 				ZoomExtentsAll(null);
@@ -203,7 +203,7 @@ namespace LanroRen
 
 				return true;
 			}
-			else if (((int)e.KeyCode == 90) && (e.Modifiers & Keys.Alt) != 0)	// alt[Z]
+			else if ((e.KeyCode == Keys.Z) && (e.Modifiers & Keys.Alt) != 0)	// alt[Z]
 			{
 				// Alt is tested through the modifier mask, so Shift+Alt+Z, which the branch above
 				// rejects, zooms to the selection here.
@@ -212,7 +212,7 @@ namespace LanroRen
 
 				return true;
 			}
-			else if (((int)e.KeyCode == 55) && (e.Shift) &&
+			else if ((e.KeyCode == Keys.D7) && (e.Shift) &&
 				(e.Modifiers & Keys.Control) != 0)	// shift-ctrl-[7]
 			{
 				// Only Control is masked, so Ctrl+Shift+Alt+7 also triggers this branch.
@@ -515,7 +515,7 @@ namespace LanroRen
 
 				// Left-button order: drag a new transition out of a state, grab a transition end,
 				// lasso on empty space, then click selection by modifier.
-				if(buttons == 1048576)		// left mouse    0x100000
+				if(buttons == (int)MouseButtons.Left)
 				{
 					// Left mouse can do drag or select operations
 					List<hkBaseNode> hitList = HitTestPoint(prevXi, prevYi);
@@ -618,7 +618,7 @@ namespace LanroRen
 									ContextMenuStrip cm = new ContextMenuStrip();
 									cm.AutoSize = true;
 
-									List<hkTransition> transList = MultiTransitionList(((hkRefMakerList<hkState>)trans.StateFrom).QuickDeref(0), ((hkRefMakerList<hkState>)trans.StateTo).QuickDeref(0));
+									List<hkTransition> transList = MultiTransitionList(trans.StateFrom.QuickDeref(0), trans.StateTo.QuickDeref(0));
 									List<hkBaseNode> globalList = (hkDataStore.Selections).DerefAllToList();
 
 									for (int i = 0; i < transList.Count; i++)
@@ -718,14 +718,13 @@ namespace LanroRen
 						}
 					}
 				}
-				else if(buttons == 4194304 || buttons == 3145728)		// middle mouse, or left + right
+				else if(buttons == (int)MouseButtons.Middle || buttons == (int)(MouseButtons.Left | MouseButtons.Right))
 				{
-					// 3145728 is the left mask 0x100000 ORed with the right mask 0x200000.
 					hkUndoSystem.BeginCollecting("Pan behavior editor");
 					mouseState = MouseStateEnum.Pan;
 					Cursor.Current = Cursors.NoMove2D;
 				}
-				else if(buttons == 2097152)	// right mouse   0x200000 
+				else if(buttons == (int)MouseButtons.Right)
 				{
 					// A right drag becomes zoom only after moving more than 8 pixels on either
 					// axis from the press point; until then the mode stays Premove.
@@ -971,12 +970,12 @@ namespace LanroRen
 
 			if(trans.Multiple)
 			{
-				List<hkTransition> transitionList = MultiTransitionList(((hkRefMakerList<hkState>)trans.StateFrom).QuickDeref(0), ((hkRefMakerList<hkState>)trans.StateTo).QuickDeref(0));
+				List<hkTransition> transitionList = MultiTransitionList(trans.StateFrom.QuickDeref(0), trans.StateTo.QuickDeref(0));
 			 
 				foreach(hkTransition t in transitionList)
 				{
 					if(t.DefaultMultiple == true)
-						retVal = ((hkRefMakerList<hkEvent>)t.Event).QuickDeref(0);
+						retVal = t.Event.QuickDeref(0);
 				}
 
 				if (retVal == null)
@@ -987,7 +986,7 @@ namespace LanroRen
 			}
 			else
 			{
-				retVal = ((hkRefMakerList<hkEvent>)trans.Event).QuickDeref(0);
+				retVal = trans.Event.QuickDeref(0);
 			}
 			
 			return retVal;
@@ -1009,20 +1008,20 @@ namespace LanroRen
 			hkTransition theMultiple = null;
 			hkState parentActiveState = null;
 
-			hkBehaviorGraph parentGraph = ((hkRefMakerList<hkBaseNode>)(state).ParentNodes).Deref(0) as hkBehaviorGraph;
+			hkBehaviorGraph parentGraph = state.ParentNodes.Deref(0) as hkBehaviorGraph;
 			parentActiveState = parentGraph.GetActiveState(null);
 
 			if(parentActiveState == null)
 				return null;
 
-			for(int i = 0; i < ((hkRefMakerList<hkTransition>)state.TransitionsIn).RefCount; i++)
+			for(int i = 0; i < state.TransitionsIn.RefCount; i++)
 			{
-				var theTrans = ((hkRefMakerList<hkTransition>)state.TransitionsIn).Deref(i);
+				var theTrans = state.TransitionsIn.Deref(i);
 
 				// A single transition from the active state, or one with no from-state, returns
 				// its event at once; single transitions from other states are skipped, and among
 				// Multiple ones only a DefaultMultiple one counts.
-				if(((hkRefMakerList<hkState>)theTrans.StateFrom).RefCount > 0)	// [To State] only
+				if(theTrans.StateFrom.RefCount > 0)	// [To State] only
 				{
 					theMultiple = theTrans;
 
@@ -1030,16 +1029,16 @@ namespace LanroRen
 					{
 						isMultiple = true;
 
-						if((theTrans.DefaultMultiple == true) && (((hkRefMakerList<hkState>)theTrans.StateFrom).Deref(0) == parentActiveState))
+						if((theTrans.DefaultMultiple == true) && (theTrans.StateFrom.Deref(0) == parentActiveState))
 						{
-							retVal = ((hkRefMakerList<hkEvent>)theTrans.Event).QuickDeref(0);
+							retVal = theTrans.Event.QuickDeref(0);
 							foundMultiDef = true;
 							break;
 						}
 					}
-					else if(((hkRefMakerList<hkState>)theTrans.StateFrom).Deref(0) == parentActiveState)
+					else if(theTrans.StateFrom.Deref(0) == parentActiveState)
 					{
-						retVal = ((hkRefMakerList<hkEvent>)theTrans.Event).QuickDeref(0);
+						retVal = theTrans.Event.QuickDeref(0);
 						break;
 					}
 				}
@@ -1051,14 +1050,14 @@ namespace LanroRen
 
 						if(theTrans.DefaultMultiple == true)
 						{
-							retVal = ((hkRefMakerList<hkEvent>)theTrans.Event).QuickDeref(0);
+							retVal = theTrans.Event.QuickDeref(0);
 							foundMultiDef = true;
 							break;
 						}
 					}
 					else
 					{
-						retVal = ((hkRefMakerList<hkEvent>)theTrans.Event).QuickDeref(0);
+						retVal = theTrans.Event.QuickDeref(0);
 						break;
 					}
 				}
@@ -1066,7 +1065,7 @@ namespace LanroRen
 				// Reaching the last incoming transition without a default after seeing any
 				// Multiple opens the chooser for the last transition that had a from-state, or
 				// else for the last one checked.
-				if(i == ((hkRefMakerList<hkTransition>)state.TransitionsIn).RefCount - 1 && foundMultiDef == false) // last one
+				if(i == state.TransitionsIn.RefCount - 1 && foundMultiDef == false) // last one
 				{
 					if(isMultiple)
 					{

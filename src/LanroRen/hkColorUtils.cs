@@ -67,7 +67,3 @@ namespace CustomDlgs
 		}
 	}
 }
-
-// Imported by hkBehaviorEditor.5.cs; nothing in them is used yet.
-namespace LanroRen._hkBehaviorEditor { }
-namespace LanroRen._hkBehaviorGraph { }
