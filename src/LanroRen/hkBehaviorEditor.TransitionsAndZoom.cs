@@ -443,10 +443,10 @@ namespace LanroRen
             x34 = x34 + y4;
 
 
-            Brush pathingfinished = picker ? brushendarrowpicker : brush;
+            Brush arrowheadBrush = picker ? brushendarrowpicker : brush;
 
             // an arrow on the transition
-            g.FillPolygon(pathingfinished, new PointF[] { new PointF(unitWidthX, unitWidthY), new PointF(x31, x32), new PointF(x33, x34) });
+            g.FillPolygon(arrowheadBrush, new PointF[] { new PointF(unitWidthX, unitWidthY), new PointF(x31, x32), new PointF(x33, x34) });
 
             // A loop's label sits on its top bar, and dx=1, dy=0 keep it horizontal.
             if (loopback)
