@@ -781,9 +781,10 @@ namespace LanroRen
 
             for (int i = 0; i < CurrentBehaviorGraph.States.RefCount; i++)
             {
-                if (CurrentBehaviorGraph.States.Deref(i) != null)
+                hkState state = CurrentBehaviorGraph.States.Deref(i);
+                if (state != null)
                 {
-                    retVal |= StateOffscreenDirection(CurrentBehaviorGraph.States.Deref(i));
+                    retVal |= StateOffscreenDirection(state);
                 }
             }
 
